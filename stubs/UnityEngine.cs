@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
     public enum TextureFormat { RGBA32 = 4 }
 
@@ -310,13 +310,12 @@ namespace UnityEngine
     public sealed class Material : Object
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private readonly Shader shader;
 
         public Material(Shader shader)
         {
             this.shader = shader;
         }
-
-        public Shader shader { get; }
 
         public Color color
         {
