@@ -228,8 +228,8 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            Vector3 worldPosition = position;
-            Quaternion worldRotation = rotation;
+            Vector3 worldPosition = worldPositionStays ? position : localPosition;
+            Quaternion worldRotation = worldPositionStays ? rotation : localRotation;
             if (!ReferenceEquals(parent, null)) parent.children.Remove(this);
             parent = p;
             if (!ReferenceEquals(p, null)) p.children.Add(this);
