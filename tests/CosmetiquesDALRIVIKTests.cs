@@ -42,6 +42,11 @@ namespace DallaRen.Tests
             MainClass.disabledCosmetics.Value = "";
             registry.Clear();
             foreach (KeyValuePair<string, CosmeticInstance> entry in registered) registry.Add(entry.Key, entry.Value);
+            RestoreShaders();
+        }
+
+        private void RestoreShaders()
+        {
             Shader.shipped.Clear();
             foreach (KeyValuePair<string, string[]> shader in shaders) Shader.shipped.Add(shader.Key, shader.Value);
         }
@@ -353,7 +358,7 @@ namespace DallaRen.Tests
             Assert.Contains("[Error: " + Plugin + "] Impossible de charger dallaren.zelda : System.InvalidOperationException: Aucun shader compatible.", log.ToString());
             Assert.False(registry.ContainsKey("dallaren.zelda"));
             Assert.True(template == null);
-            foreach (KeyValuePair<string, string[]> shader in shaders) Shader.shipped.Add(shader.Key, shader.Value);
+            RestoreShaders();
             Assert.False(rig.ApplyCosmetic("dallaren.zelda", true));
             Assert.Equal(20, CosmeticRegistry.PopulateCosmetics().Count);
             Assert.Equal(2, Wear(rig, "dallaren.disco").childCount);
