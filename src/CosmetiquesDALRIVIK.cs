@@ -239,14 +239,14 @@ namespace DallaRen
                     if (grip == null && arm.childCount > 0) grip = arm.GetChild(0);
                     if (grip != null)
                     {
-                        // normal runs along the forearm from the grip back to the arm bone and
+                        // forearm points along the bone from the grip back to the arm bone and
                         // becomes the model's up. across is the chest-to-arm offset with its
                         // along-bone part removed, so the model faces away from the body.
-                        Vector3 normal = (arm.position - grip.position).normalized;
-                        Vector3 across = Vector3.ProjectOnPlane(arm.position - chest.position, normal);
+                        Vector3 forearm = (arm.position - grip.position).normalized;
+                        Vector3 across = Vector3.ProjectOnPlane(arm.position - chest.position, forearm);
                         // When the arm points straight at the chest, across is nearly zero and
                         // LookRotation has no direction, so the previous rotation is kept.
-                        if (across.sqrMagnitude > 0.000001f) model.rotation = Quaternion.LookRotation(across, normal);
+                        if (across.sqrMagnitude > 0.000001f) model.rotation = Quaternion.LookRotation(across, forearm);
                         // 0.62 places the model 62% of the way from the arm bone to the grip, e.g.
                         // 0.31 along a forearm 0.5 long.
                         model.position = Vector3.Lerp(arm.position, grip.position, 0.62f);
@@ -820,29 +820,29 @@ namespace DallaRen
                 // changes the caller's array.
                 for (int i = 0; i < outline.Length; i++) area += Cross(outline[i], outline[(i + 1) % outline.Length]);
                 if (area < 0f) Array.Reverse(outline);
-                // front0 is the ring at z = back, and the ring at z = front follows it.
-                int front0 = points.Count;
+                // backRing is the ring at z = back, and the ring at z = front follows it.
+                int backRing = points.Count;
                 foreach (Vector2 point in outline) Vertex(new Vector3(point.x, point.y, back));
                 foreach (Vector2 point in outline) Vertex(new Vector3(point.x, point.y, front));
-                Connect(front0, front0 + outline.Length, outline.Length);
-                List<int> ear = new List<int>(outline.Length);
-                for (int i = 0; i < outline.Length; i++) ear.Add(i);
-                while (ear.Count > 2)
+                Connect(backRing, backRing + outline.Length, outline.Length);
+                List<int> remaining = new List<int>(outline.Length);
+                for (int i = 0; i < outline.Length; i++) remaining.Add(i);
+                while (remaining.Count > 2)
                 {
                     bool clipped = false;
-                    for (int i = 0; i < ear.Count; i++)
+                    for (int i = 0; i < remaining.Count; i++)
                     {
-                        int a = ear[(i + ear.Count - 1) % ear.Count], b = ear[i], c = ear[(i + 1) % ear.Count];
+                        int a = remaining[(i + remaining.Count - 1) % remaining.Count], b = remaining[i], c = remaining[(i + 1) % remaining.Count];
                         // Reflex corners are skipped, and so are collinear ones, since a zero
                         // cross product is not an ear.
                         if (Cross(outline[b] - outline[a], outline[c] - outline[a]) <= 0f) continue;
                         // An ear is rejected if another remaining vertex lies inside it or on one
                         // of its edges.
-                        if (ear.Exists(delegate(int p) { return p != a && p != b && p != c && InTriangle(outline[p], outline[a], outline[b], outline[c]); })) continue;
+                        if (remaining.Exists(delegate(int p) { return p != a && p != b && p != c && InTriangle(outline[p], outline[a], outline[b], outline[c]); })) continue;
                         // The two caps get opposite windings, so each faces away from the slab.
-                        Tri(front0 + a, front0 + c, front0 + b);
-                        int back0 = front0 + outline.Length; Tri(back0 + a, back0 + b, back0 + c);
-                        ear.RemoveAt(i); clipped = true; break;
+                        Tri(backRing + a, backRing + c, backRing + b);
+                        int frontRing = backRing + outline.Length; Tri(frontRing + a, frontRing + b, frontRing + c);
+                        remaining.RemoveAt(i); clipped = true; break;
                     }
                     // If no ear can be found, the outline crosses itself or is degenerate. The
                     // throw marks the design failed.
@@ -990,24 +990,24 @@ namespace DallaRen
                 int[] shapes = { 63, 6, 91, 79, 102, 109, 125, 7, 127, 111 };
                 Vector2[] dots = { new Vector2(-1, 2), new Vector2(1, 2), new Vector2(1, 0), new Vector2(1, -2), new Vector2(-1, -2), new Vector2(-1, 0) };
                 int[] starts = { 0, 1, 2, 3, 4, 5, 5 }, ends = { 1, 2, 3, 4, 5, 0, 2 };
-                Vector3 across = Vector3.ProjectOnPlane(Vector3.up, normal);
+                Vector3 vertical = Vector3.ProjectOnPlane(Vector3.up, normal);
                 // When the normal is nearly vertical, projecting up leaves almost nothing, so
                 // forward is used instead.
-                if (across.sqrMagnitude < 0.001f) across = Vector3.ProjectOnPlane(Vector3.forward, normal);
-                across.Normalize();
-                Vector3 up = Vector3.Cross(across, normal);
+                if (vertical.sqrMagnitude < 0.001f) vertical = Vector3.ProjectOnPlane(Vector3.forward, normal);
+                vertical.Normalize();
+                Vector3 horizontal = Vector3.Cross(vertical, normal);
                 string text = number.ToString(CultureInfo.InvariantCulture);
                 for (int digit = 0; digit < text.Length; digit++)
                 {
-                    // Digits are 0.085 apart along up and centred, so a two-digit number sits at
-                    // ±0.0425. The 0.0015 lift keeps them just above the face.
-                    Vector3 baseCenter = center + normal * 0.0015f + up * ((digit - (text.Length - 1) * 0.5f) * 0.085f);
+                    // Digits are 0.085 apart along horizontal and centred, so a two-digit number sits
+                    // at ±0.0425. The 0.0015 lift keeps them just above the face.
+                    Vector3 baseCenter = center + normal * 0.0015f + horizontal * ((digit - (text.Length - 1) * 0.5f) * 0.085f);
                     for (int segment = 0; segment < 7; segment++)
                     {
                         if ((shapes[text[digit] - '0'] & (1 << segment)) == 0) continue;
-                        Vector2 from2 = dots[starts[segment]], to2 = dots[ends[segment]];
-                        Vector3 start = baseCenter + 0.029f * (from2.x * up + from2.y * across);
-                        Vector3 end = baseCenter + 0.029f * (to2.x * up + to2.y * across);
+                        Vector2 fromDot = dots[starts[segment]], toDot = dots[ends[segment]];
+                        Vector3 start = baseCenter + 0.029f * (fromDot.x * horizontal + fromDot.y * vertical);
+                        Vector3 end = baseCenter + 0.029f * (toDot.x * horizontal + toDot.y * vertical);
                         // Each segment is a quad 0.012 wide, made from two facets.
                         Vector3 side = 0.006f * Vector3.Cross(normal, (end - start).normalized);
                         Facet(start - side, end - side, end + side);
@@ -1051,12 +1051,12 @@ namespace DallaRen
                 Vector2 centre = Vector2.zero; float area = 0f;
                 for (int i = 0; i < outline.Length; i++) { centre += outline[i]; Vector2 next = outline[(i + 1) % outline.Length]; area += outline[i].x * next.y - outline[i].y * next.x; }
                 if (area < 0f) Array.Reverse(outline); centre /= outline.Length;
-                Vector2[] borderOuter = CosmetiquesDALRIVIK.ScaleOutline(outline, 0.92f);
+                Vector2[] inset = ScaleOutline(outline, 0.92f);
                 int count = outline.Length, start = points.Count;
-                foreach (Vector2 point in borderOuter) Vertex(new Vector3(point.x, point.y, back));
+                foreach (Vector2 point in inset) Vertex(new Vector3(point.x, point.y, back));
                 foreach (Vector2 point in outline) Vertex(new Vector3(point.x, point.y, back + bevel));
                 foreach (Vector2 point in outline) Vertex(new Vector3(point.x, point.y, front - bevel));
-                foreach (Vector2 point in borderOuter) Vertex(new Vector3(point.x, point.y, front));
+                foreach (Vector2 point in inset) Vertex(new Vector3(point.x, point.y, front));
                 Connect(start, start + count, count); Connect(start + count, start + 2 * count, count); Connect(start + 2 * count, start + 3 * count, count);
                 Cap(start, count, new Vector3(centre.x, centre.y, back), false); Cap(start + 3 * count, count, new Vector3(centre.x, centre.y, front), true);
             }
