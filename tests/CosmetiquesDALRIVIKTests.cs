@@ -264,11 +264,11 @@ namespace DallaRen.Tests
         {
             int[] shapes = { 63, 6, 91, 79, 102, 109, 125, 7, 127, 111 };
             Vector2[] segments = { new Vector2(0, 2), new Vector2(1, 1), new Vector2(1, -1), new Vector2(0, -2), new Vector2(-1, -1), new Vector2(-1, 1), new Vector2(0, 0) };
-            Vector3 normal = centre.normalized, across = Vector3.ProjectOnPlane(Vector3.up, normal);
-            if (across.sqrMagnitude < 0.001f) across = Vector3.ProjectOnPlane(Vector3.forward, normal);
-            across.Normalize();
-            Vector3 side = Vector3.Cross(across, normal);
-            List<Vector2> grid = middles.Select(m => new Vector2(Vector3.Dot(m - centre, side) / 0.029f, Vector3.Dot(m - centre, across) / 0.029f)).ToList();
+            Vector3 normal = centre.normalized, vertical = Vector3.ProjectOnPlane(Vector3.up, normal);
+            if (vertical.sqrMagnitude < 0.001f) vertical = Vector3.ProjectOnPlane(Vector3.forward, normal);
+            vertical.Normalize();
+            Vector3 horizontal = Vector3.Cross(vertical, normal);
+            List<Vector2> grid = middles.Select(m => new Vector2(Vector3.Dot(m - centre, horizontal) / 0.029f, Vector3.Dot(m - centre, vertical) / 0.029f)).ToList();
             // Two digits sit 0.0425 either side of the centre, off the whole numbers of the grid.
             bool pair = grid.Any(point => Math.Abs(point.x - Math.Round(point.x)) > 0.25f);
             int number = 0;
