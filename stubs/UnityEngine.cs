@@ -307,9 +307,11 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>
+    /// Knows its shader's properties. Nothing renders here, so the values set are not kept.
+    /// </summary>
     public sealed class Material : Object
     {
-        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly Shader shader;
 
         public Material(Shader shader)
@@ -317,28 +319,18 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
+        public Color color { set { } }
 
         public bool HasProperty(string name)
         {
             return Array.IndexOf(shader.properties, name) >= 0;
         }
 
-        public void SetColor(string name, Color value) { values[name] = value; }
+        public void SetColor(string name, Color value) { }
 
-        public void SetFloat(string name, float value) { values[name] = value; }
+        public void SetFloat(string name, float value) { }
 
-        public void SetTexture(string name, Texture2D value) { values[name] = value; }
-
-        public Color GetColor(string name) { return values.TryGetValue(name, out object value) ? (Color)value : default(Color); }
-
-        public float GetFloat(string name) { return values.TryGetValue(name, out object value) ? (float)value : 0f; }
-
-        public Texture2D GetTexture(string name) { return values.TryGetValue(name, out object value) ? (Texture2D)value : null; }
+        public void SetTexture(string name, Texture2D value) { }
     }
 
     /// <summary>
@@ -446,8 +438,7 @@ namespace UnityEngine
 
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
         {
-            t = Mathf.Clamp01(t);
-            return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
+            return a + (b - a) * Mathf.Clamp01(t);
         }
 
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
